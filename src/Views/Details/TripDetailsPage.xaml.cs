@@ -1,0 +1,10 @@
+using VEHICLELOGAPP.Models;
+using VEHICLELOGAPP.Services;
+using VEHICLELOGAPP.ViewModels;
+
+namespace VEHICLELOGAPP;
+
+public interface ISilentRefreshPage
+{
+    Task RefreshSilentlyAsync();
+}
