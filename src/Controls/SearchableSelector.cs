@@ -41,14 +41,19 @@ public sealed class SearchableSelector<T> : ContentView
     private Func<T, string> _display = x => x?.ToString() ?? "";
     private bool _updatingText;
     private readonly bool _forceUppercase;
+    private readonly bool _includeAll;
+    private readonly bool _allowCustomValue;
     private bool _popupOpen;
     private bool _usePopupOnAndroid;
     private bool _usePopupOnWindows;
     private bool _useWindowsButtonRows;
 
-    public SearchableSelector(bool forceUppercase = true)
+    public SearchableSelector(string placeholder, bool forceUppercase = true, bool includeAll = false, bool allowCustomValue = false)
     {
+        _search.Placeholder = placeholder;
         _forceUppercase = forceUppercase;
+        _includeAll = includeAll;
+        _allowCustomValue = allowCustomValue;
         _search.TextChanged += Search_TextChanged;
         _search.Focused += delegate { ShowList(); };
         _search.Unfocused += delegate
@@ -78,6 +83,7 @@ public sealed class SearchableSelector<T> : ContentView
     }
 
     public T SelectedItem { get; private set; } = default!;
+    public string? Value => SelectedItem != null ? _display(SelectedItem) : _allowCustomValue ? _search.Text?.Trim() : null;
     public event Action<T>? SelectionChanged;
     public bool ClearInvalidTextOnUnfocus { get; set; } = false;
 
@@ -135,6 +141,11 @@ public sealed class SearchableSelector<T> : ContentView
         SelectionChanged?.Invoke(item!);
     }
 
+    public void ApplySearch(string text)
+    {
+        _search.Text = text;
+    }
+
     public void ClearSearchText()
     {
         _updatingText = true;
@@ -181,6 +192,11 @@ public sealed class SearchableSelector<T> : ContentView
         string search = _search.Text?.Trim() ?? "";
 
         _filtered.Clear();
+
+        if (_includeAll && "All".Contains(search, StringComparison.OrdinalIgnoreCase))
+        {
+            _filtered.Add(new DisplayOption(default!, "All"));
+        }
 
         foreach (T item in _items
             .Where(item => string.IsNullOrWhiteSpace(search) || _display(item).Contains(search, StringComparison.OrdinalIgnoreCase))

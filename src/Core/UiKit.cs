@@ -598,7 +598,7 @@ public static class UiKit
         await owner.DisplayAlertAsync(title, message, ok);
     }
 
-    public static async Task<bool> ConfirmAsync(Page owner, string title, string message, string accept, string cancel)
+    public static async Task<bool> ConfirmAsync(Page owner, string title, string message, string accept, string cancel = "Cancel")
     {
         return await owner.DisplayAlertAsync(title, message, accept, cancel);
     }

@@ -95,6 +95,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
             }
         }));
         stack.Children.Add(UiKit.Card(BuildTripList()));
+        stack.Children.Add(UiKit.Card(BuildTripLogList()));
         Content = root;
     }
 

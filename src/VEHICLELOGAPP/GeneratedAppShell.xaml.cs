@@ -141,12 +141,15 @@ namespace VEHICLELOGAPP {
             SetMenuVisible(UserApprovalShell, AppSession.Can("UserApproval"));
             SetMenuVisible(UserLogReportShell, AppSession.Can("UserLogReport"));
             SetMenuVisible(OrganizationMasterShell, AppSession.Can("OrgMasters"));
+            SetMenuVisible(RegisterSettingsShell, AppSession.Can("OrgMasters"));
             SetMenuVisible(VehicleMasterShell, AppSession.Can("VehicleMaster"));
             SetMenuVisible(DriverMasterShell, AppSession.Can("DriverMaster"));
             SetMenuVisible(VehicleDriverMappingShell, AppSession.Can("VehicleMapping"));
+            SetMenuVisible(VehicleLogEntryShell, AppSession.Can("VehicleLog"));
             SetMenuVisible(TripLogEntryShell, AppSession.Can("TripLog"));
             SetMenuVisible(TripReportShell, AppSession.Can("TripReport"));
             SetMenuVisible(TripFuelReportShell, AppSession.Can("TripFuelReport"));
+            SetMenuVisible(VehicleWiseLogReportShell, AppSession.Can("Reports"));
             SetMenuVisible(UserVehicleAssignmentShell, AppSession.Can("UserVehicleMap"));
             SetMenuVisible(LogoutShell, isLoggedIn);
         }

@@ -54,6 +54,7 @@ public partial class MainPage : ContentPage, ISilentRefreshPage
         identity.Children.Add(UiKit.Title("Dashboard"));
         identity.Children.Add(_codeSignedInUserLabel);
         header.Add(identity, 0, 0);
+        header.Add(_codeThemeSwitch, 1, 0);
         page.Children.Add(header);
 
         var vehicleCard = CodeDashboardCard("icon_vehicle.png", "Total Vehicles", _codeVehicleCount, UiKit.Muted("Tap to open vehicle list"), Color.FromArgb("#1A8FE3"));
@@ -340,5 +341,15 @@ public partial class MainPage : ContentPage, ISilentRefreshPage
 
         await Shell.Current.GoToAsync("//MainPage");
         return false;
+    }
+
+    public static void NotifyFirstActiveEntity(string entityName, string displayName)
+    {
+        if (entityName.Equals("vehicle", StringComparison.OrdinalIgnoreCase)
+            && AppData.Vehicles.Count(vehicle => vehicle.IsActive) == 1
+            && Shell.Current?.CurrentPage is Page page)
+        {
+            _ = page.DisplayAlertAsync($"First active {entityName}", $"{displayName} is the first active {entityName}.", "OK");
+        }
     }
 }

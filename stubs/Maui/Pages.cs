@@ -242,16 +242,20 @@ namespace Microsoft.Maui.Controls
                 return;
             }
             _started = true;
+            // In MAUI the first item is current from construction, before the app handles Navigating: not cancellable.
             if (Items.Count > 0)
-                _ = GoToAsync("//" + Items[0].Route);
+                _ = GoToAsync("//" + Items[0].Route, true, cancellable: false);
         }
 
         public Task GoToAsync(ShellNavigationState state) => GoToAsync(state, true);
 
-        public Task GoToAsync(ShellNavigationState state, bool animate)
+        public Task GoToAsync(ShellNavigationState state, bool animate) => GoToAsync(state, animate, cancellable: true);
+
+        private Task GoToAsync(ShellNavigationState state, bool animate, bool cancellable)
         {
             var args = new ShellNavigatingEventArgs(CurrentState, state);
-            Navigating?.Invoke(this, args);
+            if (cancellable)
+                Navigating?.Invoke(this, args);
             if (args.Cancelled)
                 return Task.CompletedTask;
             var route = state.Location.ToString().Trim('/');

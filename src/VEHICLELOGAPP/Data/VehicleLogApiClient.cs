@@ -37,7 +37,7 @@ public sealed partial class VehicleLogApiClient
     {
         try
         {
-            using var client = CreateHttpClient(NormalizeBaseUrl(baseUrl), TimeSpan.FromSeconds(25), allowInsecureLocalDevelopmentHttp: false);
+            using var client = CreateHttpClient(NormalizeBaseUrl(baseUrl), TimeSpan.FromSeconds(25), showBusy: false);
             using var response = await client.GetAsync("/");
             return response.IsSuccessStatusCode;
         }
@@ -349,6 +349,15 @@ public sealed partial class VehicleLogApiClient
         return vehicle!.ToVehicle();
     }
 
+    public async Task<Vehicle> SaveVehicleAsync(Vehicle? existing, string number, string type, string fuelType, string status, string? driverName)
+    {
+        var vehicle = existing is null
+            ? await SaveVehicleAsync(number, type, fuelType, status)
+            : await UpdateVehicleAsync(existing.VehicleId, number, type, fuelType, status);
+        await RefreshVehiclesAsync();
+        return vehicle;
+    }
+
     public async Task DeleteVehicleAsync(Vehicle vehicle)
     {
         var response = await _httpClient.PostAsync($"/api/vehicles/{vehicle.VehicleId}/delete", null);
@@ -463,6 +472,18 @@ public sealed partial class VehicleLogApiClient
         await EnsureSuccessAsync(response);
         var driver = await response.Content.ReadFromJsonAsync<DriverDto>();
         return driver!.ToDriver();
+    }
+
+    public async Task CreateDriverAsync(Driver driver)
+    {
+        await SaveDriverAsync(driver.Name, driver.Mobile, driver.LicenseNo, driver.Status, driver.AccountName, driver.AccountNo, driver.BankName, driver.BankBranch, driver.IfscCode, driver.IdProofImageBase64, driver.LicenseImageBase64);
+        await RefreshDriversAsync();
+    }
+
+    public async Task UpdateDriverAsync(Driver driver)
+    {
+        await UpdateDriverAsync(driver.DriverId, driver.Name, driver.Mobile, driver.LicenseNo, driver.Status, driver.AccountName, driver.AccountNo, driver.BankName, driver.BankBranch, driver.IfscCode, driver.IdProofImageBase64, driver.LicenseImageBase64);
+        await RefreshDriversAsync();
     }
 
     public async Task DeleteDriverAsync(Driver driver)

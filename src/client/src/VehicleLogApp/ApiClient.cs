@@ -79,7 +79,7 @@ public sealed partial class VehicleLogApiClient
         };
     }
 
-    private sealed record DepartmentDto(
+    private sealed partial record DepartmentDto(
         int DepartmentId,
         int CompanyId,
         string CompanyName,

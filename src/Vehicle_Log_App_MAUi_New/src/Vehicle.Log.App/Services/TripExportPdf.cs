@@ -4,7 +4,7 @@ namespace VEHICLELOGAPP;
 
 internal static class TripExportPdf
 {
-    public static byte[] Build(IReadOnlyList<string> lines, bool monospace = false, bool landscape = false)
+    public static byte[] Build(IReadOnlyList<string> lines, bool monospace = false, bool landscape = false, bool showAppHeader = true)
     {
         var fontSize = monospace ? 8 : 10;
         var maxChars = landscape ? 160 : monospace ? 115 : 115;
@@ -23,7 +23,7 @@ internal static class TripExportPdf
         for (var index = 0; index < pageChunks.Count; index++)
         {
             var (pageObj, contentObj) = pageRefs[index];
-            var stream = BuildPageStream(pageChunks[index], fontSize, maxChars, index + 1, pageChunks.Count, landscape);
+            var stream = BuildPageStream(pageChunks[index], fontSize, maxChars, index + 1, pageChunks.Count, landscape, showAppHeader);
             objects.Add($"{pageObj} 0 obj << /Type /Page /Parent 2 0 R /MediaBox {mediaBox} /Resources << /Font << /F1 3 0 R >> >> /Contents {contentObj} 0 R >> endobj\n");
             objects.Add($"{contentObj} 0 obj << /Length {Encoding.ASCII.GetByteCount(stream)} >> stream\n{stream}\nendstream endobj\n");
         }
@@ -49,7 +49,7 @@ internal static class TripExportPdf
         return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
-    private static string BuildPageStream(IReadOnlyList<string> lines, int fontSize, int maxLength, int pageNumber, int pageCount, bool landscape)
+    private static string BuildPageStream(IReadOnlyList<string> lines, int fontSize, int maxLength, int pageNumber, int pageCount, bool landscape, bool showAppHeader)
     {
         var left = landscape ? 30 : 40;
         var top = landscape ? 555 : 790;
@@ -60,6 +60,10 @@ internal static class TripExportPdf
             stream.Append('(').Append(Escape(line.Length > maxLength ? line[..maxLength] : line)).Append(") Tj 0 -16 Td ");
         }
         stream.Append($"ET BT /F1 8 Tf {footerLeft} 24 Td (Page {pageNumber} of {pageCount}) Tj ET");
+        if (showAppHeader)
+        {
+            stream.Append($" BT /F1 8 Tf {left} {top + 24} Td (Vehicle Log Management) Tj ET");
+        }
         return stream.ToString();
     }
 

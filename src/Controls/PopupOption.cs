@@ -1,0 +1,3 @@
+namespace VEHICLELOGAPP;
+
+public readonly record struct PopupOption<T>(T Value, string Text);
