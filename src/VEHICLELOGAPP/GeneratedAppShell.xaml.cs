@@ -168,6 +168,9 @@ namespace VEHICLELOGAPP {
 
         private void StartInactivityTimer() {
             Dispatcher.StartTimer(TimeSpan.FromMinutes(1), () => {
+                if (!ReferenceEquals(Shell.Current, this)) {
+                    return false;
+                }
                 if (AppSession.CurrentUser != null && DateTime.UtcNow - AppSession.LastActivityUtc >= TimeSpan.FromMinutes(20)) {
                     AppSession.Clear();
                     ApplyPermissions();

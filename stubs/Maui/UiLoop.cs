@@ -24,6 +24,8 @@ public static class UiLoop
         if (_thread != null)
             return;
         DiagnosticListener.AllListeners.Subscribe(new HttpWatcher());
+        // Callers block while they wait for the loop; enough pool threads keep the app's timers and requests on time.
+        ThreadPool.SetMinThreads(16, 16);
         _thread = new Thread(Run) { IsBackground = true, Name = "UI" };
         _thread.Start();
     }
