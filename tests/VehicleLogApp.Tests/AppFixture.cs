@@ -77,7 +77,12 @@ public abstract class AppTest
         return dialog;
     }
 
-    protected static void Go(string route) => Ui.GoTo(route);
+    /// <summary>Opens a menu route once the busy overlay is down (the Shell refuses navigation while busy).</summary>
+    protected static void Go(string route)
+    {
+        SpinWait.SpinUntil(() => !UiKit.IsBusy, TimeSpan.FromSeconds(10));
+        Ui.GoTo(route);
+    }
 
     protected static string Route => Ui.Run(() => Shell.Current?.CurrentState?.Location.ToString() ?? "");
 
