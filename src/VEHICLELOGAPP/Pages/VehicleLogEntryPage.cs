@@ -87,7 +87,7 @@ public sealed class VehicleLogEntryPage : ContentPage, ISilentRefreshPage
         await VehicleLogApiClient.Shared.RefreshMappingsAsync();
         await VehicleLogApiClient.Shared.RefreshLogsAsync();
         _vehicle.Configure(AppData.Vehicles, vehicle => $"{vehicle.Number} - {vehicle.Type}");
-        ConfigureDriversForVehicle(_vehicle.SelectedItem);
+        if (_vehicle.SelectedItem is null) ConfigureDriversForVehicle(null);
     }
 
     private void ConfigureDriversForVehicle(Vehicle? vehicle)
