@@ -239,10 +239,6 @@ public abstract class Element : BindableObject
 {
     private Element? _parent;
 
-    public string? AutomationId { get; set; }
-    public string? ClassId { get; set; }
-    public string? StyleId { get; set; }
-
     public Element? Parent
     {
         get => _parent;

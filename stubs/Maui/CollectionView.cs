@@ -26,7 +26,6 @@ public class SelectionChangedEventArgs(IReadOnlyList<object> previous, IReadOnly
 public class ItemsViewScrolledEventArgs : EventArgs
 {
     public int FirstVisibleItemIndex { get; init; }
-    public int LastVisibleItemIndex { get; init; }
 }
 
 public class CollectionView : View
@@ -75,7 +74,6 @@ public class CollectionView : View
     public IItemsLayout? ItemsLayout { get; set; }
     public ItemSizingStrategy ItemSizingStrategy { get; set; }
     public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-    public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
     public event EventHandler<SelectionChangedEventArgs>? SelectionChanged;
     public event EventHandler<ItemsViewScrolledEventArgs>? Scrolled;
 
@@ -100,7 +98,7 @@ public class CollectionView : View
     public override IEnumerable<Element> LogicalChildren => _itemViews;
 
     public void ScrollTo(int index, int groupIndex = -1, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) =>
-        Scrolled?.Invoke(this, new ItemsViewScrolledEventArgs { FirstVisibleItemIndex = index, LastVisibleItemIndex = index });
+        Scrolled?.Invoke(this, new ItemsViewScrolledEventArgs { FirstVisibleItemIndex = index });
 
     private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {

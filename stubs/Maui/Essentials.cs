@@ -21,7 +21,6 @@ namespace Microsoft.Maui.Storage
             }
         }
 
-        public static string CacheDirectory => AppDataDirectory;
     }
 
     public interface IPreferences
@@ -29,7 +28,6 @@ namespace Microsoft.Maui.Storage
         T Get<T>(string key, T defaultValue);
         void Set<T>(string key, T value);
         void Remove(string key);
-        bool ContainsKey(string key);
     }
 
     public sealed class Preferences : IPreferences
@@ -59,15 +57,12 @@ namespace Microsoft.Maui.Storage
             if (values.Remove(key))
                 Save(values);
         }
-
-        public bool ContainsKey(string key) => Load().ContainsKey(key);
     }
 
     public class FileBase(string fullPath)
     {
         public string FullPath { get; } = fullPath;
         public string FileName => System.IO.Path.GetFileName(FullPath);
-        public string ContentType { get; init; } = "";
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
 
@@ -78,7 +73,6 @@ namespace Microsoft.Maui.Storage
     public sealed class FilePickerFileType
     {
         public static FilePickerFileType Images { get; } = new();
-        public static FilePickerFileType Pdf { get; } = new();
     }
 
     public sealed class PickOptions
@@ -164,8 +158,6 @@ namespace Microsoft.Maui.Devices
     public readonly record struct DevicePlatform(string Name)
     {
         public static DevicePlatform Android { get; } = new("Android");
-        public static DevicePlatform WinUI { get; } = new("WinUI");
-        public static DevicePlatform iOS { get; } = new("iOS");
         public static DevicePlatform Unknown { get; } = new("Unknown");
         public override string ToString() => Name;
     }

@@ -26,7 +26,6 @@ namespace Microsoft.Maui.Controls
 
         public Task PushModalAsync(Page page, bool animated = true)
         {
-            Ui.CurrentPage?.SendDisappearing();
             _stack.Add(page);
             page.Parent = Application.Current?.Windows.FirstOrDefault();
             page.SendAppearing();
@@ -39,7 +38,6 @@ namespace Microsoft.Maui.Controls
                 return Task.FromResult<Page?>(null);
             var page = _stack[^1];
             _stack.RemoveAt(_stack.Count - 1);
-            page.SendDisappearing();
             Ui.CurrentPage?.SendAppearing();
             return Task.FromResult<Page?>(page);
         }
@@ -51,14 +49,9 @@ namespace Microsoft.Maui.Controls
     {
         public string? Title { get; set; }
         public Thickness Padding { get; set; }
-        public bool IsBusy { get; set; }
-        public ImageSource? IconImageSource { get; set; }
         public INavigation Navigation => ModalNavigation.Instance;
-        public event EventHandler? Appearing;
-        public event EventHandler? Disappearing;
 
         protected virtual void OnAppearing() { }
-        protected virtual void OnDisappearing() { }
         protected virtual bool OnBackButtonPressed() => false;
 
         internal bool SendBackButtonPressed() => OnBackButtonPressed();
@@ -68,13 +61,6 @@ namespace Microsoft.Maui.Controls
             foreach (var element in Ui.Walk(this).OfType<VisualElement>())
                 element.SendLoaded();
             OnAppearing();
-            Appearing?.Invoke(this, EventArgs.Empty);
-        }
-
-        internal void SendDisappearing()
-        {
-            OnDisappearing();
-            Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
         public Task DisplayAlertAsync(string title, string message, string cancel) => Dialog.Show(DialogKind.Alert, title, message, [cancel]);
@@ -113,15 +99,12 @@ namespace Microsoft.Maui.Controls
         public Window() { }
         public Window(Page page) => Page = page;
 
-        public string? Title { get; set; }
-
         /// <summary>Setting it shows the new page (a Shell shows its first item).</summary>
         public Page? Page
         {
             get => _page;
             set
             {
-                _page?.SendDisappearing();
                 _page = value;
                 Adopt(value);
                 if (value == null || Parent == null)
@@ -144,26 +127,14 @@ namespace Microsoft.Maui.Controls
     public class Application : Element
     {
         private readonly List<Window> _windows = new();
-        private AppTheme _userAppTheme;
 
         public Application() => Current = this;
 
         public static Application? Current { get; private set; }
         public IReadOnlyList<Window> Windows => _windows;
         public ResourceDictionary Resources { get; set; } = new();
-        public event EventHandler<AppThemeChangedEventArgs>? RequestedThemeChanged;
-
-        public AppTheme UserAppTheme
-        {
-            get => _userAppTheme;
-            set
-            {
-                _userAppTheme = value;
-                RequestedThemeChanged?.Invoke(this, new AppThemeChangedEventArgs(RequestedTheme));
-            }
-        }
-
-        public AppTheme RequestedTheme => _userAppTheme == AppTheme.Unspecified ? AppTheme.Light : _userAppTheme;
+        public AppTheme UserAppTheme { get; set; }
+        public AppTheme RequestedTheme => UserAppTheme == AppTheme.Unspecified ? AppTheme.Light : UserAppTheme;
 
         protected virtual Window CreateWindow(IActivationState? activationState) => throw new NotImplementedException();
 
@@ -264,7 +235,6 @@ namespace Microsoft.Maui.Controls
             content.Content ??= (Page)content.ContentTemplate!.CreateContent();
             content.Content.Parent = this;
             var previous = CurrentState;
-            CurrentPage?.SendDisappearing();
             CurrentPage = content.Content;
             CurrentState = new ShellNavigationState("//" + content.Route);
             CurrentPage.SendAppearing();
@@ -283,9 +253,4 @@ namespace Microsoft.Maui.Controls
 namespace Microsoft.Maui.ApplicationModel
 {
     public enum AppTheme { Unspecified, Light, Dark }
-
-    public class AppThemeChangedEventArgs(AppTheme requestedTheme) : EventArgs
-    {
-        public AppTheme RequestedTheme { get; } = requestedTheme;
-    }
 }

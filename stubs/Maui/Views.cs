@@ -61,7 +61,6 @@ namespace Microsoft.Maui
     public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
     public enum ReturnType { Default, Done, Go, Next, Search, Send }
     public enum ScrollBarVisibility { Default, Always, Never }
-    public enum ScrollOrientation { Vertical, Horizontal, Both, Neither }
     public enum Aspect { AspectFit, AspectFill, Fill, Center }
     public enum FlyoutBehavior { Disabled, Flyout, Locked }
     public enum TextTransform { None, Default, Lowercase, Uppercase }
@@ -73,8 +72,6 @@ namespace Microsoft.Maui
         public static Keyboard Numeric { get; } = new();
         public static Keyboard Telephone { get; } = new();
         public static Keyboard Url { get; } = new();
-        public static Keyboard Email { get; } = new();
-        public static Keyboard Text { get; } = new();
     }
 
     public sealed class Easing
@@ -82,8 +79,6 @@ namespace Microsoft.Maui
         public static readonly Easing Linear = new();
         public static readonly Easing CubicIn = new();
         public static readonly Easing CubicOut = new();
-        public static readonly Easing CubicInOut = new();
-        public static readonly Easing SinInOut = new();
         public static readonly Easing SpringOut = new();
     }
 
@@ -110,15 +105,12 @@ namespace Microsoft.Maui.Layouts
 
         public float Length { get; }
         public bool IsRelative { get; }
-        public static FlexBasis Auto => new(-1);
     }
 }
 
 namespace Microsoft.Maui.Controls
 {
-    public enum FontAttributes { None, Bold, Italic }
     public enum ScrollToPosition { MakeVisible, Start, Center, End }
-    public enum StackOrientation { Vertical, Horizontal }
     public enum EditorAutoSizeOption { Disabled, TextChanges }
 
     public struct LayoutOptions
@@ -129,9 +121,6 @@ namespace Microsoft.Maui.Controls
         public static readonly LayoutOptions Center = new(1);
         public static readonly LayoutOptions End = new(2);
         public static readonly LayoutOptions Fill = new(3);
-        public static readonly LayoutOptions StartAndExpand = new(0);
-        public static readonly LayoutOptions CenterAndExpand = new(1);
-        public static readonly LayoutOptions EndAndExpand = new(2);
         public static readonly LayoutOptions FillAndExpand = new(3);
     }
 
@@ -187,7 +176,6 @@ namespace Microsoft.Maui.Controls
         public double Opacity { get; set; } = 1;
         public double Scale { get; set; } = 1;
         public double Rotation { get; set; }
-        public double AnchorX { get; set; } = .5;
         public double AnchorY { get; set; } = .5;
         public double TranslationX { get; set; }
         public double TranslationY { get; set; }
@@ -287,15 +275,13 @@ namespace Microsoft.Maui.Controls
     public sealed class TapGestureRecognizer : IGestureRecognizer
     {
         public ICommand? Command { get; set; }
-        public object? CommandParameter { get; set; }
-        public int NumberOfTapsRequired { get; set; } = 1;
         public event EventHandler<TappedEventArgs>? Tapped;
 
         internal void SendTapped(View view)
         {
-            if (Command?.CanExecute(CommandParameter) != false)
-                Command?.Execute(CommandParameter);
-            Tapped?.Invoke(view, new TappedEventArgs(CommandParameter));
+            if (Command?.CanExecute(null) != false)
+                Command?.Execute(null);
+            Tapped?.Invoke(view, new TappedEventArgs(null));
         }
     }
 
@@ -332,9 +318,6 @@ namespace Microsoft.Maui.Controls
         public override IEnumerable<Element> LogicalChildren => Children.OfType<Element>();
 
         public void Add(IView child) => Children.Add(child);
-        public void Remove(IView child) => Children.Remove(child);
-        public void Clear() => Children.Clear();
-        public void Insert(int index, IView child) => Children.Insert(index, child);
     }
 
     public abstract class StackBase : Layout
@@ -345,11 +328,6 @@ namespace Microsoft.Maui.Controls
     public class VerticalStackLayout : StackBase { }
 
     public class HorizontalStackLayout : StackBase { }
-
-    public class StackLayout : StackBase
-    {
-        public StackOrientation Orientation { get; set; }
-    }
 
     public sealed class ColumnDefinition
     {
@@ -397,9 +375,6 @@ namespace Microsoft.Maui.Controls
         public static void SetColumn(BindableObject view, int value) => view.Attached["Grid.Column"] = value;
         public static void SetRow(BindableObject view, int value) => view.Attached["Grid.Row"] = value;
         public static void SetColumnSpan(BindableObject view, int value) => view.Attached["Grid.ColumnSpan"] = value;
-        public static void SetRowSpan(BindableObject view, int value) => view.Attached["Grid.RowSpan"] = value;
-        public static int GetColumn(BindableObject view) => view.Attached.TryGetValue("Grid.Column", out var value) ? (int)value! : 0;
-        public static int GetRow(BindableObject view) => view.Attached.TryGetValue("Grid.Row", out var value) ? (int)value! : 0;
     }
 
     public class FlexLayout : Layout
@@ -438,30 +413,18 @@ namespace Microsoft.Maui.Controls
         public IShape? StrokeShape { get; set; }
     }
 
-    public class ScrolledEventArgs(double x, double y) : EventArgs
-    {
-        public double ScrollX { get; } = x;
-        public double ScrollY { get; } = y;
-    }
-
     public class ScrollView : ContentView
     {
-        public ScrollOrientation Orientation { get; set; }
         public double ScrollX { get; private set; }
         public double ScrollY { get; private set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
-        public event EventHandler<ScrolledEventArgs>? Scrolled;
 
         public Task ScrollToAsync(double x, double y, bool animated)
         {
             ScrollX = x;
             ScrollY = y;
-            Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));
             return Task.CompletedTask;
         }
-
-        public Task ScrollToAsync(Element element, ScrollToPosition position, bool animated) => Task.CompletedTask;
     }
 
     public class Label : View
@@ -472,14 +435,10 @@ namespace Microsoft.Maui.Controls
         public Color? TextColor { get; set; }
         public double FontSize { get; set; } = 14;
         public string? FontFamily { get; set; }
-        public FontAttributes FontAttributes { get; set; }
         public LineBreakMode LineBreakMode { get; set; } = LineBreakMode.WordWrap;
-        public int MaxLines { get; set; } = -1;
         public TextAlignment HorizontalTextAlignment { get; set; }
         public TextAlignment VerticalTextAlignment { get; set; }
         public TextTransform TextTransform { get; set; }
-        public double LineHeight { get; set; } = -1;
-        public double CharacterSpacing { get; set; }
         public TextDecorations TextDecorations { get; set; }
         public Thickness Padding { get; set; }
     }
@@ -494,20 +453,17 @@ namespace Microsoft.Maui.Controls
         public double BorderWidth { get; set; }
         public double FontSize { get; set; } = 14;
         public string? FontFamily { get; set; }
-        public FontAttributes FontAttributes { get; set; }
         public int CornerRadius { get; set; }
         public Thickness Padding { get; set; }
         public LineBreakMode LineBreakMode { get; set; }
         public ICommand? Command { get; set; }
-        public object? CommandParameter { get; set; }
-        public ImageSource? ImageSource { get; set; }
         public event EventHandler? Clicked;
 
         internal void SendClicked()
         {
             Clicked?.Invoke(this, EventArgs.Empty);
-            if (Command?.CanExecute(CommandParameter) != false)
-                Command?.Execute(CommandParameter);
+            if (Command?.CanExecute(null) != false)
+                Command?.Execute(null);
         }
     }
 
@@ -515,7 +471,6 @@ namespace Microsoft.Maui.Controls
     {
         public string? File { get; init; }
         public static implicit operator ImageSource(string file) => new() { File = file };
-        public static ImageSource FromFile(string file) => new() { File = file };
         public static ImageSource FromStream(Func<Stream> stream) => new() { File = "(stream)" };
     }
 
@@ -530,7 +485,6 @@ namespace Microsoft.Maui.Controls
         public ICommand? Command { get; set; }
         public Thickness Padding { get; set; }
         public int CornerRadius { get; set; }
-        public Color? BorderColor { get; set; }
         public event EventHandler? Clicked;
 
         internal void SendClicked()
@@ -562,8 +516,6 @@ namespace Microsoft.Maui.Controls
         public bool IsReadOnly { get; set; }
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
         public TextTransform TextTransform { get; set; }
-        public bool IsSpellCheckEnabled { get; set; }
-        public bool IsTextPredictionEnabled { get; set; }
         public event EventHandler<TextChangedEventArgs>? TextChanged;
     }
 
@@ -620,40 +572,15 @@ namespace Microsoft.Maui.Controls
             }
         }
 
-        public Color? OnColor { get; set; }
-        public Color? ThumbColor { get; set; }
         public event EventHandler<ToggledEventArgs>? Toggled;
-    }
-
-    public class DateChangedEventArgs(DateTime? oldDate, DateTime? newDate) : EventArgs
-    {
-        public DateTime? OldDate { get; } = oldDate;
-        public DateTime? NewDate { get; } = newDate;
     }
 
     public class DatePicker : View
     {
-        private DateTime? _date = DateTime.Today;
-
-        public DateTime? Date
-        {
-            get => _date;
-            set
-            {
-                if (_date == value)
-                    return;
-                var old = _date;
-                _date = value;
-                DateSelected?.Invoke(this, new DateChangedEventArgs(old, value));
-            }
-        }
-
-        public DateTime? MinimumDate { get; set; }
-        public DateTime? MaximumDate { get; set; }
+        public DateTime? Date { get; set; } = DateTime.Today;
         public string Format { get; set; } = "d";
         public Color? TextColor { get; set; }
         public double FontSize { get; set; } = 14;
-        public event EventHandler<DateChangedEventArgs>? DateSelected;
     }
 
     public class ValueChangedEventArgs(double oldValue, double newValue) : EventArgs
@@ -683,9 +610,6 @@ namespace Microsoft.Maui.Controls
             }
         }
 
-        public Color? MinimumTrackColor { get; set; }
-        public Color? MaximumTrackColor { get; set; }
-        public Color? ThumbColor { get; set; }
         public event EventHandler<ValueChangedEventArgs>? ValueChanged;
     }
 
@@ -704,7 +628,6 @@ namespace Microsoft.Maui.Controls
     public class GraphicsView : View
     {
         public IDrawable? Drawable { get; set; }
-        public void Invalidate() { }
     }
 
     public class Command : ICommand
@@ -717,7 +640,6 @@ namespace Microsoft.Maui.Controls
         public event EventHandler? CanExecuteChanged;
         public bool CanExecute(object? parameter) => true;
         public void Execute(object? parameter) => _execute(parameter);
-        public void ChangeCanExecute() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public class DataTemplate
