@@ -110,12 +110,15 @@ public static class UiKit
 
         var overlay = BusyOverlay();
         overlay.IsVisible = IsBusy;
-        BusyChanged += visible => MainThread.BeginInvokeOnMainThread(() => overlay.IsVisible = visible);
+        Action<bool> onBusyChanged = visible => MainThread.BeginInvokeOnMainThread(() => overlay.IsVisible = visible);
         root.Loaded += (_, _) =>
         {
             if (!root.Children.Contains(overlay))
                 root.Add(overlay);
+            overlay.IsVisible = IsBusy;
+            BusyChanged += onBusyChanged;
         };
+        root.Unloaded += (_, _) => BusyChanged -= onBusyChanged;
         return root;
     }
 
@@ -127,9 +130,10 @@ public static class UiKit
 
     public static void EndBusy()
     {
-        if (Interlocked.Decrement(ref _busyCount) <= 0)
+        var count = Interlocked.Decrement(ref _busyCount);
+        if (count <= 0)
         {
-            Interlocked.Exchange(ref _busyCount, 0);
+            Interlocked.CompareExchange(ref _busyCount, 0, count);
             SetBusy(false);
         }
     }

@@ -174,7 +174,7 @@ namespace VEHICLELOGAPP {
                 if (AppSession.CurrentUser != null && DateTime.UtcNow - AppSession.LastActivityUtc >= TimeSpan.FromMinutes(20)) {
                     AppSession.Clear();
                     ApplyPermissions();
-                    _ = GoToAsync("//LoginPage");
+                    _ = GoToAppRouteAsync("//LoginPage");
                 }
                 return true;
             });
@@ -191,6 +191,7 @@ namespace VEHICLELOGAPP {
             FlyoutIsPresented = false;
             Application app = Application.Current;
             if (app?.Windows.Count > 0) {
+                UiKit.BusyChanged -= OnBusyChanged;
                 app.Windows[0].Page = new AppShell();
                 return;
             }

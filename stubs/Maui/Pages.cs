@@ -38,6 +38,7 @@ namespace Microsoft.Maui.Controls
                 return Task.FromResult<Page?>(null);
             var page = _stack[^1];
             _stack.RemoveAt(_stack.Count - 1);
+            page.SendLeaving();
             Ui.CurrentPage?.SendAppearing();
             return Task.FromResult<Page?>(page);
         }
@@ -61,6 +62,12 @@ namespace Microsoft.Maui.Controls
             foreach (var element in Ui.Walk(this).OfType<VisualElement>())
                 element.SendLoaded();
             OnAppearing();
+        }
+
+        internal void SendLeaving()
+        {
+            foreach (var element in Ui.Walk(this).OfType<VisualElement>())
+                element.SendUnloaded();
         }
 
         public Task DisplayAlertAsync(string title, string message, string cancel) => Dialog.Show(DialogKind.Alert, title, message, [cancel]);
@@ -105,6 +112,8 @@ namespace Microsoft.Maui.Controls
             get => _page;
             set
             {
+                if (_page != value)
+                    _page?.SendLeaving();
                 _page = value;
                 Adopt(value);
                 if (value == null || Parent == null)
@@ -235,6 +244,8 @@ namespace Microsoft.Maui.Controls
             content.Content ??= (Page)content.ContentTemplate!.CreateContent();
             content.Content.Parent = this;
             var previous = CurrentState;
+            if (CurrentPage != content.Content)
+                CurrentPage?.SendLeaving();
             CurrentPage = content.Content;
             CurrentState = new ShellNavigationState("//" + content.Route);
             CurrentPage.SendAppearing();

@@ -196,11 +196,12 @@ namespace Microsoft.Maui.Controls
         public IElementHandler? Handler { get; private set; }
 
         public event EventHandler? Loaded;
+        public event EventHandler? Unloaded;
         public event EventHandler? HandlerChanged;
         public event EventHandler<FocusEventArgs>? Focused;
         public event EventHandler<FocusEventArgs>? Unfocused;
 
-        /// <summary>Raised once when the element first comes on screen.</summary>
+        /// <summary>Raised when the element comes on screen, and again when it comes back after leaving it.</summary>
         internal void SendLoaded()
         {
             if (_loaded)
@@ -208,6 +209,15 @@ namespace Microsoft.Maui.Controls
             _loaded = true;
             HandlerChanged?.Invoke(this, EventArgs.Empty);
             Loaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Raised when the element's page leaves the screen.</summary>
+        internal void SendUnloaded()
+        {
+            if (!_loaded)
+                return;
+            _loaded = false;
+            Unloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public bool Focus()
