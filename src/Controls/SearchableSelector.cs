@@ -83,7 +83,7 @@ public sealed class SearchableSelector<T> : ContentView
     }
 
     public T SelectedItem { get; private set; } = default!;
-    public string? Value => SelectedItem != null ? _display(SelectedItem) : _allowCustomValue ? _search.Text?.Trim() : null;
+    public string? Value => _allowCustomValue ? _search.Text?.Trim() : SelectedItem != null ? _display(SelectedItem) : null;
     public event Action<T>? SelectionChanged;
     public bool ClearInvalidTextOnUnfocus { get; set; } = false;
 

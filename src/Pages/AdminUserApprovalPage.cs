@@ -216,6 +216,7 @@ public sealed class AdminUserApprovalPage : ContentPage, ISilentRefreshPage
         row.BindingContextChanged += (_, _) =>
         {
             visible = false;
+            show.Text = "👁";
             row.IsVisible = AppSession.IsAdmin;
             UpdatePasswordText(row.BindingContext as AppUser);
         };
@@ -354,6 +355,7 @@ public sealed class AdminUserApprovalPage : ContentPage, ISilentRefreshPage
     private void ApplySensitivePermissionLock()
     {
         var canManage = AppSession.IsAdmin;
+        SetSensitivePermissionVisibility(_tripFuelReport, canManage);
         SetSensitivePermissionVisibility(_userApproval, canManage);
         SetSensitivePermissionVisibility(_userLogReport, canManage);
         SetSensitivePermissionVisibility(_deleteOpenTrip, canManage);

@@ -123,7 +123,7 @@ public sealed class TripEntryPopupPage : ContentPage
                 await UiKit.AlertAsync(this, "Invalid odometer", "Odometer reading must be a whole number.", "OK");
                 return;
             }
-            await VehicleLogApiClient.Shared.CloseTripAsync(_trip, _odometer.Text ?? _trip.CurrentOdometer.ToString(), _endLocation.Text?.Trim() ?? "", _remark.Text?.Trim() ?? "Trip ended");
+            await VehicleLogApiClient.Shared.CloseTripAsync(_trip, string.IsNullOrWhiteSpace(_odometer.Text) ? _trip.CurrentOdometer.ToString() : _odometer.Text, _endLocation.Text?.Trim() ?? "", _remark.Text?.Trim() ?? "Trip ended");
             await VehicleLogApiClient.Shared.LogActivityAsync("Trip Log Entry", "End Trip", "Trip", _trip.TripId, $"{_trip.BiltyNo} / {_trip.Vehicle?.Number}");
             await Task.Delay(120);
             await UiKit.AlertAsync(this, "Trip ended", "Trip ended successfully.", "OK");

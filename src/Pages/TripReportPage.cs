@@ -418,6 +418,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
                 }
             }
             csv.AppendLine(BuildTripReportCsvTotalRow(trips));
+            if (_selectedTrip is not null) await VehicleLogApiClient.Shared.RefreshTripLogsAsync(_selectedTrip);
             await File.WriteAllTextAsync(path, csv.ToString());
             await Launcher.Default.OpenAsync(new OpenFileRequest("Open Excel Export", new ReadOnlyFile(path)));
         }
@@ -436,6 +437,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
             await VehicleLogApiClient.Shared.RefreshTripLogsAsync(trip);
             var path = Path.Combine(FileSystem.AppDataDirectory, $"Trip_{SafeFileName(trip.BiltyNo)}_{trip.TripId}.csv");
             var csv = BuildTripDetailCsv(trip, SortTripLogsForExport(AppData.TripLogs, descending.Value));
+            if (_selectedTrip is not null) await VehicleLogApiClient.Shared.RefreshTripLogsAsync(_selectedTrip);
             await File.WriteAllTextAsync(path, csv);
             await Launcher.Default.OpenAsync(new OpenFileRequest("Open Excel Export", new ReadOnlyFile(path)));
         }
@@ -451,6 +453,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
             await VehicleLogApiClient.Shared.RefreshTripLogsAsync(trip);
             var path = Path.Combine(FileSystem.AppDataDirectory, $"Trip_{SafeFileName(trip.BiltyNo)}_{trip.TripId}.pdf");
             var lines = BuildTripDetailLines(trip, SortTripLogsForExport(AppData.TripLogs, descending.Value));
+            if (_selectedTrip is not null) await VehicleLogApiClient.Shared.RefreshTripLogsAsync(_selectedTrip);
             await File.WriteAllBytesAsync(path, TripExportPdf.Build(lines, true, true));
             await Launcher.Default.OpenAsync(new OpenFileRequest("Open PDF Export", new ReadOnlyFile(path)));
         }
@@ -482,6 +485,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
                 }
             }
             lines.AddRange(BuildTripReportTotalLines(trips));
+            if (_selectedTrip is not null) await VehicleLogApiClient.Shared.RefreshTripLogsAsync(_selectedTrip);
             await File.WriteAllBytesAsync(path, TripExportPdf.Build(lines, true, true));
             await Launcher.Default.OpenAsync(new OpenFileRequest("Open PDF Export", new ReadOnlyFile(path)));
         }

@@ -347,10 +347,7 @@ public sealed class TripFuelReportPage : ContentPage, ISilentRefreshPage
 
     private async Task<IReadOnlyList<TripFuelReportRow>?> GetFuelRowsForExportAsync()
     {
-        if (_fuelRows.Count == 0)
-        {
-            await LoadFuelReportAsync();
-        }
+        await LoadFuelReportAsync();
 
         if (_fuelRows.Count == 0)
         {

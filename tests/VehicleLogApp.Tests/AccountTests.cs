@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using VehicleLogApi;
@@ -36,15 +34,6 @@ public abstract class AccountTest(AppFixture app) : AppTest(app)
 
     /// <summary>The user as the server holds them (with the password: asked as the Administrator, user 1).</summary>
     protected UserDto? User(string loginId) => Get<List<UserDto>>("/api/users?requestUserId=1").FirstOrDefault(u => u.UserLoginId == loginId);
-
-    protected static string DeadUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return $"http://127.0.0.1:{port}";
-    }
 
     protected static AppUser? Session => Ui.Run(() => AppSession.CurrentUser);
 

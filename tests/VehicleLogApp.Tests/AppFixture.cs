@@ -84,6 +84,15 @@ public abstract class AppTest
         Ui.GoTo(route);
     }
 
+    protected static string DeadUrl()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
     protected static string Route => Ui.Run(() => Shell.Current?.CurrentState?.Location.ToString() ?? "");
 
     /// <summary>Signs out whoever is signed in, then signs in through the Login screen.</summary>

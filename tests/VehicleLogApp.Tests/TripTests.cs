@@ -302,6 +302,30 @@ public sealed class TripTests(AppFixture app) : AppTest(app)
         Assert.DoesNotContain("Grand Total", oneCsv);
     }
 
+    [Fact]
+    public void Rule_trip_report_exports_and_closed_history_popups_leave_the_viewed_trip_s_entries_and_no_busy_handler()
+    {
+        AsAdmin();
+        var fleet = NewFleet();
+        var bilty = Unique("H");
+        var viewed = OpenTrip(bilty + "A", fleet, AdminId, 1, 1, 1, 100);
+        OpenTrip(bilty + "B", fleet, AdminId, 2, 2, 2, 100);
+        ShowTrips(bilty);
+        ViewHistory(bilty + "A");
+        var handlers = BusyHandlers();
+        ViewHistory(bilty + "A");
+        Assert.Equal(handlers, BusyHandlers());
+
+        Export(Page, "Export Excel", "ASC - Oldest trip first");
+        Assert.Empty(Items<TripLog>(l => l.TripId != viewed.TripId));
+        Export(TripItem(bilty + "B"), "PDF", "ASC - Oldest trip first");
+        Assert.Empty(Items<TripLog>(l => l.TripId != viewed.TripId));
+        Assert.NotEmpty(Items<TripLog>(l => l.TripId == viewed.TripId));
+    }
+
+    private static int BusyHandlers() => Ui.Run(() =>
+        (typeof(UiKit).GetField(nameof(UiKit.BusyChanged), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null) as Delegate)!.GetInvocationList().Length);
+
     private static readonly string[] ReportViews = ["Vehicle + Bilty + Transporter", "Vehicle Only"];
     private static readonly string[] AmountViews = ["Fuel", "Expense", "Both"];
     private static (Fleet Fleet, string B1, string B2)? _fuel;
@@ -351,6 +375,10 @@ public sealed class TripTests(AppFixture app) : AppTest(app)
         Assert.StartsWith("%PDF", pdf);
         foreach (var text in new[] { "(Trip Fuel/Expenses Report)", "(View: Vehicle + Bilty + Transporter)", "(Show: Both)", "Fuel Qty     Fuel Amt", $"{b2}", "ALPHA", "500.00", "70.00" })
             Assert.Contains(text, pdf);
+
+        Choose(ReportViews, "Vehicle Only");
+        var changed = Export(Page, "Export Excel", "ASC - Oldest date first").Split(Environment.NewLine);
+        Assert.Equal(["View,\"Vehicle Only\"", $"{day},\"{fleet.Vehicle.Number}\",\"\",\"\",10,500,70"], [changed[2], changed[7]]);
     }
 
     [Fact]

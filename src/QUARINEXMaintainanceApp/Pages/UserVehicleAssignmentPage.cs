@@ -209,16 +209,17 @@ public sealed class UserVehicleAssignmentPage : ContentPage, ISilentRefreshPage
             return;
         }
 
+        var user = _selectedUser;
         try
         {
             foreach (var option in selectedVehicles)
             {
-                await VehicleLogApiClient.Shared.SaveUserVehicleAssignmentAsync(_selectedUser, option.Vehicle, true);
+                await VehicleLogApiClient.Shared.SaveUserVehicleAssignmentAsync(user, option.Vehicle, true);
             }
 
-            _pendingVehicleSelectionsByUserId.Remove(_selectedUser.UserId);
+            _pendingVehicleSelectionsByUserId.Remove(user.UserId);
             await ReloadAssignmentsAsync();
-            await VehicleLogApiClient.Shared.LogActivityAsync("User Vehicle Assignment", "Saved", "User", _selectedUser.UserId, $"{_selectedUser.UserLoginId}: {selectedVehicles.Count} vehicle(s)");
+            await VehicleLogApiClient.Shared.LogActivityAsync("User Vehicle Assignment", "Saved", "User", user.UserId, $"{user.UserLoginId}: {selectedVehicles.Count} vehicle(s)");
             await UiKit.AlertAsync(this, "Saved", $"{selectedVehicles.Count} vehicle assignment(s) updated.");
         }
         catch (Exception ex)
@@ -256,7 +257,14 @@ public sealed class UserVehicleAssignmentPage : ContentPage, ISilentRefreshPage
     private async void OnUserSelected(AppUser? user)
     {
         _selectedUser = user;
-        await ReloadAssignmentsAsync();
+        try
+        {
+            await ReloadAssignmentsAsync();
+        }
+        catch (Exception ex)
+        {
+            await UiKit.AlertAsync(this, "API unavailable", ex.Message);
+        }
     }
 
     private async Task ReloadAssignmentsAsync()
