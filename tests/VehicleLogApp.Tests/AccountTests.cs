@@ -68,17 +68,12 @@ public sealed class AccountTests(AppFixture app) : AccountTest(app)
         Assert.True(Ui.Run(() => Application.Current!.Windows[0].Page is AppShell));
         Go("LoginPage");
         Assert.True(Shows("API Connected"), ScreenText());
-        Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(DeadUrl()); return 0; });
-        try
+        WithApiDown(() =>
         {
             Go("RegistrationPage");
             Go("LoginPage");
             Assert.True(Shows("API Not Connected"), ScreenText());
-        }
-        finally
-        {
-            Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(App.ApiUrl); return 0; });
-        }
+        });
     }
 
     [Fact]

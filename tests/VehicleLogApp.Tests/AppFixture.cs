@@ -93,6 +93,20 @@ public abstract class AppTest
         return $"http://127.0.0.1:{port}";
     }
 
+    /// <summary>Does the steps with the app's API URL at a closed port, then points it back at the API.</summary>
+    protected void WithApiDown(Action steps)
+    {
+        Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(DeadUrl()); return 0; });
+        try
+        {
+            steps();
+        }
+        finally
+        {
+            Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(App.ApiUrl); return 0; });
+        }
+    }
+
     protected static string Route => Ui.Run(() => Shell.Current?.CurrentState?.Location.ToString() ?? "");
 
     /// <summary>Signs out whoever is signed in, then signs in through the Login screen.</summary>

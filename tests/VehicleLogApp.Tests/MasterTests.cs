@@ -206,19 +206,14 @@ public sealed partial class MasterTests(AppFixture app) : AppTest(app)
         Assert.Equal([vehicles[1].Number], Items<UserVehicleAssignment>().Select(row => row.Split(" | ")[0]));
 
         var errors = UiLoop.Errors.Count;
-        Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(DeadUrl()); return 0; });
-        try
+        WithApiDown(() =>
         {
             Choose($"{user.Login} - {user.Name}", user.Login);
             Assert.Equal("API unavailable", Answer().Title);
             while (Dialog.Open != null)
                 Answer();
-            Assert.Equal(errors, UiLoop.Errors.Count);
-        }
-        finally
-        {
-            Ui.Run(() => { VehicleLogApiClient.Shared.SetBaseUrl(App.ApiUrl); return 0; });
-        }
+        });
+        Assert.Equal(errors, UiLoop.Errors.Count);
     }
 
     [Fact]
