@@ -37,5 +37,5 @@ public sealed partial class VehicleLogApiClient
     private sealed record CompanyRequest(string CompanyName, string? Address, string Status);
     private sealed record BranchRequest(int CompanyId, string BranchName, string? Address, string Status);
     private sealed record DepartmentRequest(int CompanyId, int? BranchId, string DepartmentName, string Status);
-    private sealed partial record VehicleRequest(string VehicleNo, string? VehicleType, string? FuelType, string Status, int? CreatedByUserId);
+    private sealed record VehicleRequest(string VehicleNo, string? VehicleType, string? FuelType, string Status, int? CreatedByUserId);
 }

@@ -6,9 +6,6 @@ namespace VEHICLELOGAPP;
 
 public sealed partial class VehicleLogApiClient
 {
-    private sealed partial record VehicleRequest
-    {
-    }
     private sealed record DriverRequest(
         string DriverName,
         string MobileNo,

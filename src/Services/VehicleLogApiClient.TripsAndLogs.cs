@@ -470,7 +470,7 @@ public sealed partial class VehicleLogApiClient
 
     private sealed record LoginRequest(string UserLoginId, string Password);
 
-    private sealed partial record UserRegisterRequest(
+    private sealed record UserRegisterRequest(
         string FullName,
         string MobileNo,
         string UserLoginId,

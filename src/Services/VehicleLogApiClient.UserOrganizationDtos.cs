@@ -79,7 +79,7 @@ public sealed partial class VehicleLogApiClient
         };
     }
 
-    private sealed partial record DepartmentDto(
+    private sealed record DepartmentDto(
         int DepartmentId,
         int CompanyId,
         string CompanyName,

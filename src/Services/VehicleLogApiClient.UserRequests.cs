@@ -6,8 +6,6 @@ namespace VEHICLELOGAPP;
 
 public sealed partial class VehicleLogApiClient
 {
-    private sealed partial record UserRegisterRequest;
-
     private sealed record UserApprovalRequest(
         DateTime? ExpiryDate,
         string RoleName,
@@ -38,7 +36,7 @@ public sealed partial class VehicleLogApiClient
         int? EntityId,
         string Description);
 
-    private sealed partial record DashboardSummaryDto(
+    private sealed record DashboardSummaryDto(
         int TotalVehicles,
         int TotalDrivers,
         int TotalTrips,

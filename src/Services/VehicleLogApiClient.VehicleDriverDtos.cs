@@ -2,8 +2,6 @@ namespace VEHICLELOGAPP;
 
 public sealed partial class VehicleLogApiClient
 {
-    private sealed partial record DepartmentDto;
-
     private sealed record VehicleDto(
         int VehicleId,
         string VehicleNo,
