@@ -12,7 +12,7 @@ public static class MauiProgram
 	public static MauiApp CreateMauiApp()
 	{
 		StartupTrace.Write("MauiProgram CreateMauiApp begin");
-		var builder = MauiApp.CreateBuilder(true);
+		var builder = MauiApp.CreateBuilder();
 		builder
 			.UseMauiApp<App>()
 #if WINDOWS

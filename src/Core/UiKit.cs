@@ -428,7 +428,7 @@ public static class UiKit
 
     public static View ResettableFilter(View field, Action reset)
     {
-        var resetButton = new GraphicsView
+        var resetIcon = new GraphicsView
         {
             WidthRequest = 24,
             HeightRequest = 24,
@@ -446,7 +446,7 @@ public static class UiKit
             StrokeThickness = 1,
             StrokeShape = new RoundRectangle { CornerRadius = 16 },
             BackgroundColor = Color.FromArgb("#E8F3F1"),
-            Content = resetButton,
+            Content = resetIcon,
             VerticalOptions = LayoutOptions.End
         };
 

@@ -153,7 +153,7 @@ public sealed class AdminUserApprovalPage : ContentPage, ISilentRefreshPage
                 disapproveButton.Clicked += OnDisapproveClicked;
                 var deleteButton = new Button { Text = "Delete", BackgroundColor = Color.FromArgb("#DC2626"), TextColor = Colors.White, CornerRadius = 16 };
                 deleteButton.Clicked += OnDeleteClicked;
-                var border = new Border
+                return new Border
                 {
                     Padding = 12,
                     Margin = new Thickness(0, 0, 0, 10),
@@ -176,7 +176,6 @@ public sealed class AdminUserApprovalPage : ContentPage, ISilentRefreshPage
                         }
                     }
                 };
-                return border;
             })
         };
         list.Scrolled += (_, e) => _userListFirstVisibleIndex = e.FirstVisibleItemIndex;

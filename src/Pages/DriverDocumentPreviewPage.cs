@@ -88,8 +88,8 @@ public sealed class DriverDocumentPreviewPage : ContentPage
     private static string SafeFileName(string value)
     {
         var invalid = Path.GetInvalidFileNameChars();
-        var chars = value.Split(invalid, StringSplitOptions.RemoveEmptyEntries);
-        var result = string.Join("_", chars);
+        var parts = value.Split(invalid, StringSplitOptions.RemoveEmptyEntries);
+        var result = string.Join("_", parts);
         return string.IsNullOrWhiteSpace(result) ? "DriverDocument" : result;
     }
 }

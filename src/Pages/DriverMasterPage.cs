@@ -188,7 +188,7 @@ public sealed class DriverMasterPage : ContentPage, ISilentRefreshPage
                 return new Border
                 {
                     Padding = 12,
-                    Margin = new Microsoft.Maui.Thickness(0, 0, 0, 8),
+                    Margin = new Thickness(0, 0, 0, 8),
                     Stroke = Color.FromArgb("#E2E8F0"),
                     StrokeShape = new Shapes.RoundRectangle { CornerRadius = 16 },
                     Content = new VerticalStackLayout
@@ -421,7 +421,7 @@ public sealed class DriverMasterPage : ContentPage, ISilentRefreshPage
             Text = UiKit.IconText("Reset"),
             HeightRequest = 38,
             CornerRadius = 18,
-            Padding = new Microsoft.Maui.Thickness(18, 10),
+            Padding = new Thickness(18, 10),
             MinimumWidthRequest = 150,
             BackgroundColor = Color.FromArgb("#E0F2F1"),
             TextColor = Color.FromArgb("#0F766E"),

@@ -32,7 +32,7 @@ public sealed class LoginPage : ContentPage
         _remember.IsVisible = false;
         _loginButton.Clicked += OnLoginClicked;
         _userLoginId.Completed += (_, _) => _password.Focus();
-        _password.Completed += async (_, _) => await SubmitLoginFromKeyboardAsync();
+        _password.Completed += async (_, _) => await SubmitLoginAsync();
         _userEye.Clicked += (_, _) => ToggleSecret(_userLoginId, _userEye);
         _passwordEye.Clicked += (_, _) => ToggleSecret(_password, _passwordEye);
         DisableKeyboardFocus(_userEye);
@@ -125,10 +125,10 @@ public sealed class LoginPage : ContentPage
 
     private async void OnLoginClicked(object? sender, EventArgs e)
     {
-        await SubmitLoginFromKeyboardAsync();
+        await SubmitLoginAsync();
     }
 
-    private async Task SubmitLoginFromKeyboardAsync()
+    private async Task SubmitLoginAsync()
     {
         if (!_loginButton.IsEnabled)
         {
@@ -261,7 +261,7 @@ public sealed class LoginPage : ContentPage
             },
             ColumnSpacing = 8
         };
-        var iconView = new Microsoft.Maui.Controls.Image
+        var iconView = new Image
         {
             Source = icon,
             WidthRequest = 28,

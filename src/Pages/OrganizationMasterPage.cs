@@ -73,7 +73,7 @@ public sealed class OrganizationMasterPage : ContentPage, ISilentRefreshPage
             }
         }));
 
-        stack.Children.Add(UiKit.Card(BuildSummary()));
+        stack.Children.Add(UiKit.Card(BuildDepartmentList()));
         Content = root;
     }
 
@@ -95,9 +95,9 @@ public sealed class OrganizationMasterPage : ContentPage, ISilentRefreshPage
         await RefreshAsync(showErrors: false);
     }
 
-    private CollectionView BuildSummary()
+    private CollectionView BuildDepartmentList()
     {
-        var cards = new CollectionView
+        return new CollectionView
         {
             ItemsSource = AppData.Departments,
             HeightRequest = UiKit.LargeListHeight,
@@ -117,7 +117,6 @@ public sealed class OrganizationMasterPage : ContentPage, ISilentRefreshPage
                 };
             })
         };
-        return cards;
     }
 
     private async Task RefreshAsync(bool showErrors = true)

@@ -68,7 +68,7 @@ public sealed class RegisterSettingsPage : ContentPage
         try
         {
             await VehicleLogApiClient.Shared.SaveRegisterSettingsAsync((int)Math.Round(_startHour.Value));
-            await UiKit.AlertAsync(this, "Saved", $"Register time updated.", "OK");
+            await UiKit.AlertAsync(this, "Saved", "Register time updated.", "OK");
         }
         catch (Exception ex)
         {

@@ -231,7 +231,7 @@ public sealed class TripFuelReportPage : ContentPage, ISilentRefreshPage
             subtitle.SetBinding(Label.TextProperty, "Subtitle");
             var summary = new Label { FontFamily = "OpenSansSemibold", FontSize = 14, TextColor = Color.FromArgb("#0F766E") };
             summary.SetBinding(Label.TextProperty, "TotalSummary");
-            var border = new Border
+            return new Border
             {
                 Padding = 12,
                 Margin = new Thickness(0, 0, 0, 8),
@@ -239,7 +239,6 @@ public sealed class TripFuelReportPage : ContentPage, ISilentRefreshPage
                 StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 16 },
                 Content = new VerticalStackLayout { Spacing = 4, Children = { title, subtitle, summary } },
             };
-            return border;
         });
         return list;
     }

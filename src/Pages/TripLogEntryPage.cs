@@ -76,7 +76,7 @@ public sealed class TripLogEntryPage : ContentPage, ISilentRefreshPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        if (!await VEHICLELOGAPP.MainPage.EnsureDashboardPageAccessAsync(this, "TripLog")) return;
+        if (!await MainPage.EnsureDashboardPageAccessAsync(this, "TripLog")) return;
         try { await RefreshSilentlyAsync(); }
         catch (Exception e) { await UiKit.AlertAsync(this, "API unavailable", e.Message); }
     }

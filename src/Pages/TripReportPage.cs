@@ -212,8 +212,8 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
             };
             running.SetBinding(Label.TextProperty, new Binding(".", converter: new TripRunningDurationConverter()));
             running.SetBinding(VisualElement.IsVisibleProperty, new Binding(".", converter: new TripRunningVisibleConverter()));
-            var details = new Button { Text = UiKit.IconText("View History"), CornerRadius = 14, BackgroundColor = Color.FromArgb("#0F766E"), TextColor = Colors.White, HeightRequest = 38 };
-            details.Clicked += async (sender, _) =>
+            var history = new Button { Text = UiKit.IconText("View History"), CornerRadius = 14, BackgroundColor = Color.FromArgb("#0F766E"), TextColor = Colors.White, HeightRequest = 38 };
+            history.Clicked += async (sender, _) =>
             {
                 if ((sender as Button)?.BindingContext is Trip trip) await OpenTripHistoryAsync(trip);
             };
@@ -248,13 +248,13 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
                         summary,
                         totals,
                         running,
-                        TripActionGrid(details, excel, pdf, deleteTrip)
+                        TripActionRow(history, excel, pdf, deleteTrip)
                     }
                 }
             };
             card.BindingContextChanged += (_, _) =>
             {
-                details.BindingContext = card.BindingContext;
+                history.BindingContext = card.BindingContext;
                 excel.BindingContext = card.BindingContext;
                 pdf.BindingContext = card.BindingContext;
                 deleteTrip.BindingContext = card.BindingContext;
@@ -329,7 +329,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
                     delete.IsEnabled = CanDeleteEntry(_selectedTrip, log);
             };
             delete.Clicked += OnDeleteLogClicked;
-            var card = new Border
+            return new Border
             {
                 Padding = 12,
                 Margin = new Thickness(0, 0, 0, 8),
@@ -346,7 +346,6 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
                     }
                 }
             };
-            return card;
         });
         return collectionView;
     }
@@ -572,7 +571,7 @@ public sealed class TripReportPage : ContentPage, ISilentRefreshPage
         FontSize = 13
     };
 
-    private static FlexLayout TripActionGrid(Button history, Button excel, Button pdf, Button deleteTrip) =>
+    private static FlexLayout TripActionRow(Button history, Button excel, Button pdf, Button deleteTrip) =>
         UiKit.CompactButtonRow(history, excel, pdf, deleteTrip);
 
     private static string BuildTripDetailCsv(Trip trip, IEnumerable<TripLog> logs)

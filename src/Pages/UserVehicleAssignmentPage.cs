@@ -96,7 +96,7 @@ public sealed class UserVehicleAssignmentPage : ContentPage, ISilentRefreshPage
 
     private CollectionView BuildVehicleOptionList()
     {
-        var list = new CollectionView
+        return new CollectionView
         {
             ItemsSource = _vehicleOptions,
             HeightRequest = 280,
@@ -128,13 +128,11 @@ public sealed class UserVehicleAssignmentPage : ContentPage, ISilentRefreshPage
                 return grid;
             })
         };
-
-        return list;
     }
 
     private CollectionView BuildAssignmentList()
     {
-        var list = new CollectionView
+        return new CollectionView
         {
             ItemsSource = _selectedUserAssignments,
             HeightRequest = 240,
@@ -190,8 +188,6 @@ public sealed class UserVehicleAssignmentPage : ContentPage, ISilentRefreshPage
                 };
             })
         };
-
-        return list;
     }
 
     private async void OnSaveClicked(object? sender, EventArgs e)

@@ -7,7 +7,7 @@ internal static class TripExportPdf
     public static byte[] Build(IReadOnlyList<string> lines, bool monospace = false, bool landscape = false, bool showAppHeader = true)
     {
         var fontSize = monospace ? 8 : 10;
-        var maxChars = landscape ? 160 : monospace ? 115 : 115;
+        var maxChars = landscape ? 160 : 115;
         var fontName = monospace ? "Courier" : "Helvetica";
         var mediaBox = landscape ? "[0 0 842 595]" : "[0 0 595 842]";
         var linesPerPage = landscape ? 32 : 45;

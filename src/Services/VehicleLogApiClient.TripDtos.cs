@@ -9,7 +9,7 @@ public sealed partial class VehicleLogApiClient
     {
         public Trip ToTrip()
         {
-            var trip = new Trip
+            return new Trip
             {
                 TripId = TripId,
                 BiltyNo = BiltyNo,
@@ -33,8 +33,6 @@ public sealed partial class VehicleLogApiClient
                 CreatedByUserId = CreatedByUserId,
                 CreatedByUserName = CreatedByUserName
             };
-
-            return trip;
         }
     }
 

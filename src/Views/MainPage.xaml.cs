@@ -116,7 +116,7 @@ public partial class MainPage : ContentPage, ISilentRefreshPage
         await Task.WhenAll(animations);
     }
 
-    private static async Task AnimateDashboardCardAsync(Microsoft.Maui.Controls.VisualElement card, int delay)
+    private static async Task AnimateDashboardCardAsync(VisualElement card, int delay)
     {
         if (delay > 0)
         {
@@ -222,9 +222,9 @@ public partial class MainPage : ContentPage, ISilentRefreshPage
         };
     }
 
-    private static Microsoft.Maui.Controls.Image CodeIcon(string source)
+    private static Image CodeIcon(string source)
     {
-        return new Microsoft.Maui.Controls.Image
+        return new Image
         {
             Source = source,
             WidthRequest = 30,
