@@ -19,6 +19,9 @@ public static class UiLoop
 
     public static bool IsUiThread => Thread.CurrentThread == _thread;
 
+    /// <summary>When set, dispatcher timers tick only through RunTimersNow (tests: no refresh lands between two steps).</summary>
+    public static bool ManualTimers { get; set; }
+
     public static void Start()
     {
         if (_thread != null)
@@ -152,7 +155,7 @@ public static class UiLoop
         public UiTimer(TimeSpan interval, Func<bool> callback)
         {
             _callback = callback;
-            _timer = new Timer(_ => Post(Tick), null, interval, interval);
+            _timer = new Timer(_ => { if (!ManualTimers) Post(Tick); }, null, interval, interval);
         }
 
         public void Tick()

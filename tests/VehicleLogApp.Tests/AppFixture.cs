@@ -21,6 +21,7 @@ public sealed class AppFixture : IDisposable
         Api.StartAsync().GetAwaiter().GetResult();
         ApiUrl = Api.Urls.First();
         Preferences.Default.Set("VehicleLogApiBaseUrl", ApiUrl);
+        UiLoop.ManualTimers = true;
         Ui.Start(VEHICLELOGAPP.MauiProgram.CreateMauiApp);
         Ui.WaitIdle();
     }
